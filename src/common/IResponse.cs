@@ -1,0 +1,8 @@
+namespace RalviTia.common
+{
+    public interface IResponse
+    {
+        void Success(string key, string result);
+        void Failure(string key, string error);
+    }
+}

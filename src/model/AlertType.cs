@@ -1,0 +1,9 @@
+namespace RalviTia.model
+{
+    public enum AlertType
+    {
+        Error,
+        OK,
+        Upgrade
+    }
+}

@@ -1,0 +1,9 @@
+namespace RalviTia.model
+{
+    public enum ConnectState
+    {
+        noConnect,
+        Connecting,
+        Connected,
+    }
+}
