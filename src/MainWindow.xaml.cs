@@ -713,6 +713,7 @@ namespace RalviTia
                         {
                             Socks5Proxy.CancelSystemProxy();
                             ResumeConnState();
+                            AppConfig.IsConnected = false;
                         }
                     }
                 }));
@@ -726,8 +727,8 @@ namespace RalviTia
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
                     LoadingHelper.Instance.Hide(this);
+                    MessageBoxHelper.ShowInfo(this, error);
                 }));
-                MessageBoxHelper.ShowInfo(this, error);
             }
 
             if (key == "connect_info")
@@ -907,7 +908,7 @@ namespace RalviTia
 
             }));
             closeLinkThread.Start();
-            Socks5Proxy.Delay(500);
+            HttpHelper.Delay(500);
             ResumeConnState();
             AppConfig.IsConnected = false;
             StopAnimation();
@@ -929,7 +930,7 @@ namespace RalviTia
                 // The system proxy is pointed at the local port taken from the connect reply. It
                 // has to match the inbound port inside the config.json that xray was started with.
                 Socks5Proxy.SetSocks5Proxy("127.0.0.1", local_port);
-                Socks5Proxy.Delay(500); //等待消息返回！
+                HttpHelper.Delay(500); //等待消息返回！
                 connState.Visibility = Visibility.Visible;
                 tbState.Text = LanguageHelper.Instance().GetTranslation("025"); // 已连接
                 AppConfig.IsConnected = true;
