@@ -45,12 +45,11 @@ namespace RalviTia.Tests
             return (reply.ok, reply.text);
         }
 
-        private JObject Login(string username, string password)
+        private void Login(string username, string password)
         {
             var (ok, text) = Call("login", new Dictionary<string, object> { { "username", username }, { "password", password } });
             Assert.True(ok, text);
             HttpHelper.SetUser(text);
-            return JObject.Parse(text);
         }
 
         private (bool ok, string text) Connect(string lineId, string ignoreServerIds, string mode = "0")
