@@ -1058,6 +1058,7 @@ namespace RalviTia
 
             List<LineBean> lineData = new List<LineBean>();
             int selectedIndex = -1;
+            int chosenIndex = -1;
 
             this.LineList.ItemsSource = null;
 
@@ -1078,7 +1079,7 @@ namespace RalviTia
                             if (choose_line["line_id"].Equals(lineItem.id))
                             {
                                 CurLine = lineItem;
-                                LineList.SelectedIndex = selectedIndex;
+                                chosenIndex = selectedIndex;
                                 SetCurLine(CurLine);
                             }
                         }
@@ -1086,6 +1087,7 @@ namespace RalviTia
                 }
             }
             this.LineList.ItemsSource = lineData;
+            LineList.SelectedIndex = chosenIndex;
             if (LineList.SelectedIndex > -1)
             {
                 LineList.ScrollIntoView(LineList.Items[LineList.SelectedIndex]);

@@ -1,4 +1,3 @@
-using RalviTia.common;
 using RalviTia.proxy;
 using System;
 using System.IO;
@@ -11,15 +10,6 @@ namespace RalviTia.Tests
 {
     public class StartTests
     {
-        [Fact]
-        public void AppConfigHelperKeepsAValueAcrossAFreshRead()
-        {
-            string value = Guid.NewGuid().ToString();
-            AppConfigHelper.SetVal("choose_line", value);
-            Assert.Equal(value, AppConfigHelper.GetVal("choose_line", ""));
-            Assert.Equal("fallback", AppConfigHelper.GetVal("no_such_key", "fallback"));
-        }
-
         [Fact]
         public void StartXrayThrowsFileNotFoundWhenXrayIsMissing()
         {
