@@ -39,6 +39,7 @@ namespace RalviTia.common
             var handler = new HttpClientHandler() { UseProxy = false };
             var url = urls[reqIndex];
             var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(timeOut) };
+            bool replied = false;
             try
             {
                 var content = new StringContent(HttpHelper.EncryptParamsForString(reqParams), Encoding.UTF8);
@@ -53,6 +54,7 @@ namespace RalviTia.common
                 var resultDict = JsonConvert.DeserializeObject<Dictionary<string, object>>(HttpHelper.DecryptResult(response.Content.ReadAsStringAsync().Result));
                 if (Convert.ToInt32(resultDict["code"]) == 0)
                 {
+                    replied = true;
                     if (resultDict.ContainsKey("data"))
                     {
                         iResp.Success(mKey, Convert.ToString(resultDict["data"]));
@@ -65,12 +67,17 @@ namespace RalviTia.common
                 else
                 {
                     string err = Convert.ToString(resultDict["message"]);
+                    replied = true;
                     iResp.Failure(mKey, err);
                 }
             }
             catch (Exception)
             {
-                BeginRequest(reqIndex + 1);
+                // 已收到回复后回调出错则不再向下一个地址请求
+                if (!replied)
+                {
+                    BeginRequest(reqIndex + 1);
+                }
                 return;
             }
             finally

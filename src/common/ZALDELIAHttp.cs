@@ -60,6 +60,7 @@ namespace RalviTia.common
                 UseProxy = false
             });
             client.Timeout = TimeSpan.FromSeconds(timeOut);
+            bool replied = false;
             try
             {
                 string url = UrlList[reqIndex];
@@ -76,6 +77,7 @@ namespace RalviTia.common
                 var resultDict = JsonConvert.DeserializeObject<Dictionary<string, object>>(HttpHelper.DecryptResult(response.Content.ReadAsStringAsync().Result));
                 if (Convert.ToInt32(resultDict["code"]) == 0)
                 {
+                    replied = true;
                     if (resultDict.ContainsKey("data"))
                     {
                         iResp.Success(mKey, Convert.ToString(resultDict["data"]));
@@ -88,13 +90,17 @@ namespace RalviTia.common
                 else
                 {
                     String err = Convert.ToString(resultDict["message"]);
+                    replied = true;
                     iResp.Failure(mKey, err);
                 }
             }
             catch(Exception)
             {
-                // 当前域名请求失败后，继续对下一个域名发起请求
-                UrlAsyncRequest(UrlList, reqIndex + 1);
+                // 当前域名请求失败后，继续对下一个域名发起请求；已收到回复后回调出错则不再重发
+                if (!replied)
+                {
+                    UrlAsyncRequest(UrlList, reqIndex + 1);
+                }
                 return;
             }
             finally

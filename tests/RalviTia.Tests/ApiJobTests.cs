@@ -1,6 +1,7 @@
 using Newtonsoft.Json.Linq;
 using RalviTia.common;
 using RalviTia.model;
+using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -14,6 +15,7 @@ namespace RalviTia.Tests
         private static readonly string Server = StartServer();
         private static readonly string Dead = $"http://127.0.0.1:{XrayTests.FreePort()}";
         private readonly List<(string key, bool ok, string text)> replies = new();
+        private bool throwOnSuccess;
 
         private static string StartServer()
         {
@@ -31,7 +33,12 @@ namespace RalviTia.Tests
             replies.Clear();
         }
 
-        public void Success(string key, string result) => replies.Add((key, true, result));
+        public void Success(string key, string result)
+        {
+            replies.Add((key, true, result));
+            if (throwOnSuccess) throw new InvalidOperationException("callback failed");
+        }
+
         public void Failure(string key, string error) => replies.Add((key, false, error));
         public void UserApiSuccess(string result) => replies.Add(("user_api", true, result));
         public void UserApiFailure(string error) => replies.Add(("user_api", false, error));
@@ -77,6 +84,13 @@ namespace RalviTia.Tests
             AppConfig.init_url = $"{Dead}/api/geturl";
             new GetApi(this).BeginRequest(0);
             Assert.Equal(("geturl", false, "无法访问服务器"), replies.Single());
+
+            // a reply whose callback throws is not asked for again from the next address
+            replies.Clear();
+            AppConfig.init_url = $"{Server}/api/geturl,{Server}/api/geturl";
+            throwOnSuccess = true;
+            new GetApi(this).BeginRequest(0);
+            Assert.True(replies.Single().ok);
         }
 
         [Fact]
@@ -175,6 +189,11 @@ namespace RalviTia.Tests
                 ["path"] = new JObject { ["line_list"] = new JObject { ["url"] = "/api/line_list" } }
             };
             AppConfigHelper.SetVal("key_api", Rc4Helper.Encrypt(map.ToString()));
+            Assert.True(Call("line_list", null).ok);
+
+            map["domain"] = new JArray(Server, Server);
+            AppConfigHelper.SetVal("key_api", Rc4Helper.Encrypt(map.ToString()));
+            throwOnSuccess = true;
             Assert.True(Call("line_list", null).ok);
         }
 
