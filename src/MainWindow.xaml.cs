@@ -148,7 +148,7 @@ namespace RalviTia
         }
 
 
-        private void SetConnectConfig(string result)
+        private async void SetConnectConfig(string result)
         {
             try
             {
@@ -168,21 +168,24 @@ namespace RalviTia
                         {
                             Socks5Proxy.CancelSystemProxy();
                             ResumeConnState();
+                            StopAnimation();
                             TryoutFree();
                         }
                     }
                     else
                     {
-                        // This is called without await. Its continuations resume on the UI thread
-                        // because this runs inside a Dispatcher callback, so PreConnetct and
-                        // BeginConnect can touch controls.
-                        CheckServerAsync();
+                        // Awaited so that its errors reach the catch below. Its continuations resume
+                        // on the UI thread because this runs inside a Dispatcher callback, so
+                        // PreConnetct and BeginConnect can touch controls.
+                        await CheckServerAsync();
                     }
                 }
             }
             catch (Exception ex)
             {
                 btConn.IsEnabled = true;
+                ResumeConnState();
+                StopAnimation();
                 MessageBoxHelper.ShowInfo(this, LanguageHelper.Instance().GetTranslation("023"));
                 return;
             }
@@ -230,6 +233,7 @@ namespace RalviTia
             int server_port = int.Parse(connInfoJsonObject["test"]["server_port"].ToString());
             // Both waits below use this value.
             int timeout = int.Parse(connInfoJsonObject["test"]["connectTimeout"].ToString());
+            bool passed = false;
 
             using (TcpClient client = new TcpClient())
             {
@@ -261,6 +265,7 @@ namespace RalviTia
                             // as "OK\n", counts as a failure and asks for another server.
                             if (response == "OK" || response == "K")
                             {                            
+                                passed = true;
                                 PreConnetct();
                             }
                             else
@@ -276,10 +281,11 @@ namespace RalviTia
                         }
                     }
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!passed)
                 {
-                    // Any exception here, such as a refused connection, a name that cannot be
-                    // resolved or a non-numeric port or timeout, is treated as a failed probe.
+                    // Any exception of the probe, such as a refused connection or a name that
+                    // cannot be resolved, is treated as a failed probe. Once the probe has passed,
+                    // an error of PreConnetct goes up to SetConnectConfig's catch.
                     getConnectInfo();
                    
                 }
@@ -736,6 +742,7 @@ namespace RalviTia
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
                     ResumeConnState();
+                    StopAnimation();
                     LoadingHelper.Instance.Hide(this);
                     MessageBoxHelper.ShowInfo(this, error);
 
