@@ -58,8 +58,13 @@ namespace RalviTia
 
         private void SetupUI()
         {
+            // 只替换空白或上一种语言的提示文字，已输入的账号保留
+            object accountHint = lb_account.Content;
             lb_account.Content = LanguageHelper.Instance().GetTranslation("003");
-            tb_account.Text = LanguageHelper.Instance().GetTranslation("003");
+            if (string.IsNullOrEmpty(tb_account.Text) || tb_account.Text.Equals(accountHint))
+            {
+                tb_account.Text = LanguageHelper.Instance().GetTranslation("003");
+            }
             lb_password.Content = LanguageHelper.Instance().GetTranslation("004");
             passHintLab.Content = LanguageHelper.Instance().GetTranslation("004");
             bt_login.Content = LanguageHelper.Instance().GetTranslation("001");
