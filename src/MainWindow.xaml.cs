@@ -168,7 +168,6 @@ namespace RalviTia
                         {
                             Socks5Proxy.CancelSystemProxy();
                             ResumeConnState();
-                            StopAnimation();
                             TryoutFree();
                         }
                     }
@@ -183,9 +182,7 @@ namespace RalviTia
             }
             catch (Exception ex)
             {
-                btConn.IsEnabled = true;
                 ResumeConnState();
-                StopAnimation();
                 MessageBoxHelper.ShowInfo(this, LanguageHelper.Instance().GetTranslation("023"));
                 return;
             }
@@ -742,7 +739,6 @@ namespace RalviTia
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
                     ResumeConnState();
-                    StopAnimation();
                     LoadingHelper.Instance.Hide(this);
                     MessageBoxHelper.ShowInfo(this, error);
 
@@ -962,6 +958,7 @@ namespace RalviTia
             connState.Visibility = Visibility.Collapsed;
             btConn.IsEnabled = true;
             tbState.Text = LanguageHelper.Instance().GetTranslation("026"); // 点击开启
+            StopAnimation();
         }
 
 
