@@ -1,36 +1,19 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Markup;
 using System.Windows.Media;
 using RalviTia.common;
 
 namespace RalviTia
 {
-    public class LoginWindow : Window, IResponse, IComponentConnector
+    public partial class LoginWindow : Window, IResponse
     {
         private LanguageHelper languageHelper;
-
-        internal Image imgChangeLanguage;
-        internal Grid gridLogin;
-        internal Label lb_account;
-        internal Border border1;
-        internal TextBox tb_account;
-        internal Label lb_password;
-        internal Border border2;
-        internal PasswordBox tb_password;
-        internal Label passHintLab;
-        internal Button bt_login;
-        internal Button bt_to_register;
-        internal Button bt_to_auto_login;
-        private bool _contentLoaded;
 
         public LoginWindow()
         {
@@ -287,88 +270,6 @@ namespace RalviTia
                     LoadingHelper.Instance.Hide(this);
                     MessageBoxHelper.ShowError(this, error, null);
                 }));
-            }
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "10.0.3.0")]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-            {
-                return;
-            }
-            _contentLoaded = true;
-            Uri resourceLocater = new Uri("/RalviTia;component/loginwindow.xaml", UriKind.Relative);
-            Application.LoadComponent(this, resourceLocater);
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "10.0.3.0")]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        void IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    ((LoginWindow)target).Loaded += new RoutedEventHandler(Window_Loaded);
-                    break;
-                case 2:
-                    ((Border)target).MouseMove += new MouseEventHandler(Border_MouseMove);
-                    break;
-                case 3:
-                    ((Button)target).Click += new RoutedEventHandler(Min_Click);
-                    break;
-                case 4:
-                    ((Button)target).Click += new RoutedEventHandler(Close_Click);
-                    break;
-                case 5:
-                    imgChangeLanguage = (Image)target;
-                    imgChangeLanguage.MouseLeftButtonDown += new MouseButtonEventHandler(OpenLanguageWindow);
-                    break;
-                case 6:
-                    gridLogin = (Grid)target;
-                    break;
-                case 7:
-                    lb_account = (Label)target;
-                    break;
-                case 8:
-                    border1 = (Border)target;
-                    break;
-                case 9:
-                    tb_account = (TextBox)target;
-                    tb_account.GotFocus += new RoutedEventHandler(TextBoxFocus);
-                    tb_account.LostFocus += new RoutedEventHandler(TextBoxLostFouce);
-                    break;
-                case 10:
-                    lb_password = (Label)target;
-                    break;
-                case 11:
-                    border2 = (Border)target;
-                    break;
-                case 12:
-                    tb_password = (PasswordBox)target;
-                    tb_password.GotFocus += new RoutedEventHandler(TextBoxFocus);
-                    tb_password.LostFocus += new RoutedEventHandler(TextBoxLostFouce);
-                    break;
-                case 13:
-                    passHintLab = (Label)target;
-                    break;
-                case 14:
-                    bt_login = (Button)target;
-                    bt_login.Click += new RoutedEventHandler(Login_Click);
-                    break;
-                case 15:
-                    bt_to_register = (Button)target;
-                    bt_to_register.Click += new RoutedEventHandler(ToRegister_Click);
-                    break;
-                case 16:
-                    bt_to_auto_login = (Button)target;
-                    bt_to_auto_login.Click += new RoutedEventHandler(ToAutoLogin_Click);
-                    break;
-                default:
-                    _contentLoaded = true;
-                    break;
             }
         }
     }
