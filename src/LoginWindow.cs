@@ -212,8 +212,8 @@ namespace RalviTia
             {
                 if (AppConfig.User.UserType == "1")
                 {
-                    AppConfigHelper.SetVal("key_username", tb_account.Text.ToString().Trim());
-                    AppConfigHelper.SetVal("key_userpass", ProtectPassword(tb_password.Password.ToString().Trim()));
+                    AppConfigHelper.SetVal("key_username", tb_account.Text.Trim());
+                    AppConfigHelper.SetVal("key_userpass", ProtectPassword(tb_password.Password.Trim()));
                 }
                 MainWindow mainWindow = new MainWindow();
                 Application.Current.MainWindow = mainWindow;
